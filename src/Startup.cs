@@ -41,6 +41,7 @@ namespace MyFFJob
             services.AddTransient<IRsiInfoJob, RsiInfoJob>();
             // Add the processing server as IHostedService
             services.AddHangfireServer();
+            services.AddRazorPages();
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
@@ -58,6 +59,14 @@ namespace MyFFJob
                 () => serviceProvider.GetService<IRsiInfoJob>().RunAsync(null),
                 "*/5 * * * *"
             );
+            recurringJobManager.AddOrUpdate(
+                "Transaction Job",
+                () => serviceProvider.GetService<ITransactionJob>().RunAsync(null),
+                "* * * * *"
+            );
+
+            app.UseRouting();
+            app.UseEndpoints(endpoints => endpoints.MapRazorPages());
         }
         #endregion
     }
