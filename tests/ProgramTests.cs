@@ -15,19 +15,21 @@ namespace MyFFJob.Tests
 {
     public class ProgramTests
     {
+        // One host for all tests: Hangfire.Console is set up once in a process.
+        internal static readonly IHost Host = Program.CreateHostBuilder(new[] { "--urls", "http://127.0.0.1:0" }).Build();
+
         [Fact]
         public async Task ServesDashboardAndAdminWithBothRecurringJobs()
         {
-            using IHost host = Program.CreateHostBuilder(new[] { "--urls", "http://127.0.0.1:0" }).Build();
-            await host.StartAsync();
-            string address = host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            await Host.StartAsync();
+            string address = Host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
             using var client = new HttpClient { BaseAddress = new Uri(address) };
 
             Assert.Contains("<h1>Admin</h1>", await client.GetStringAsync("/admin"));
             string recurring = await client.GetStringAsync("/hangfire/recurring");
             Assert.Contains("Info Job", recurring);
             Assert.Contains("Transaction Job", recurring);
-            await host.StopAsync();
+            await Host.StopAsync();
         }
     }
 }
