@@ -100,9 +100,14 @@ namespace MyFFJob.Tests
 
             var binance = new BinanceHelper();
             market["balances"] = new JsonObject { ["USDT"] = await binance.GetUsdtBalanceAsync(), ["ETH"] = await binance.GetBalanceAsync("ETH") };
-            market["closes"]["ETH/USDT"] = JsonSerializer.SerializeToNode(RisingCloses);
             market["books"]["ETHUSDT"]["bid"] = 2250;
             market["books"]["ETHUSDT"]["ask"] = 2251;
+            market["closes"]["ETH/USDT"] = JsonSerializer.SerializeToNode(RisingCloses.Select((x, i) => i % 2 == 0 ? 2260.0 : 2240.0));
+            await PutMarketAsync(market);
+            await RunAsync<ITransactionJob>(x => x.RunAsync(null));
+            Assert.Null(Rows().Single().SellOrderStatus);
+
+            market["closes"]["ETH/USDT"] = JsonSerializer.SerializeToNode(RisingCloses);
             await PutMarketAsync(market);
             await RunAsync<ITransactionJob>(x => x.RunAsync(null));
             Assert.Equal("SellInProgress", Rows().Single().SellOrderStatus);

@@ -28,7 +28,7 @@ namespace MyFFJob.Jobs
                 .Build();
 
             string connectionstring = Configuration.GetConnectionString("MyFFJobDBConnection");
-            var dataContext = new MyFFJobContext(connectionstring);
+            using var dataContext = new MyFFJobContext(connectionstring);
             TransactionService transactionService = new TransactionService(dataContext);
             string coinName = "ETH";
             string coinCode = "ETHUSDT"; //BTCUSDT, ETHUSDT, XRPUSDT
@@ -115,7 +115,7 @@ namespace MyFFJob.Jobs
                         }
                         else if (tran.BuyOrderStatus == TransactionStatus.BuyDone.ToString() && tran.SellOrderStatus == null)
                         {
-                            if (percentage >= percentageToSell && (rsi >= rsiToBuy || (float)bidprice >= bb2.ValueUpperBand))
+                            if (percentage >= percentageToSell && (rsi >= rsiToSell || (float)bidprice >= bb2.ValueUpperBand))
                             {
                                 //do sell
                                 decimal quantityToSell = Math.Round(balanceQuantity, 2, MidpointRounding.ToNegativeInfinity);
