@@ -102,7 +102,7 @@ namespace MyFFJob.Tests
             market["balances"] = new JsonObject { ["USDT"] = await binance.GetUsdtBalanceAsync(), ["ETH"] = await binance.GetBalanceAsync("ETH") };
             market["books"]["ETHUSDT"]["bid"] = 2250;
             market["books"]["ETHUSDT"]["ask"] = 2251;
-            market["closes"]["ETH/USDT"] = JsonSerializer.SerializeToNode(RisingCloses.Select((x, i) => i % 2 == 0 ? 2260.0 : 2240.0));
+            market["closes"]["ETH/USDT"] = JsonSerializer.SerializeToNode(Enumerable.Range(0, 30).Select(i => i % 2 == 0 ? 2260.0 : 2240.0));
             await PutMarketAsync(market);
             await RunAsync<ITransactionJob>(x => x.RunAsync(null));
             Assert.Null(Rows().Single().SellOrderStatus);
